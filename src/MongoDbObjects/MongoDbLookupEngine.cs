@@ -1,4 +1,3 @@
-using GeoAddressStore.QueryOperations;
 using MongoDB.Driver;
 using MongoDB.Bson;
 using System;

@@ -6,7 +6,6 @@ using MongoDB.Bson;
 using GeoAddressStore.MongoDbObjects;
 using GeoAddressStore.Addresses;
 using GeoAddressStore;
-using GeoAddressStore.Streets;
 
 namespace GeoAddressStore.Parcels
 {
