@@ -26,8 +26,8 @@ namespace GeoAddressStore.Tests
 
             Assert.Equal(2, results.Count);
             Assert.All(results, r => Assert.Equal("100 Main St, Austin, TX 78701", r.FullAddressQuick));
-            Assert.Contains(results, r => r.Longitude == -97.7395 && r.Latitude == 30.2705);
-            Assert.Contains(results, r => r.Longitude > -97.740 && r.Longitude < -97.739 && r.Longitude != -97.7395);
+            Assert.Contains(results, r => r.Longitude == -97.7396 && r.Latitude == 30.2704);
+            Assert.Contains(results, r => r.Longitude > -97.740 && r.Longitude < -97.739 && r.Longitude != -97.7396);
             Assert.Empty(_store.Geocode("Main St", "Austin", "TX", "78701", 5));
         }
 
@@ -39,7 +39,7 @@ namespace GeoAddressStore.Tests
             AddressLocation nearPoint = _store.ReverseGeocode(30.2706, -97.7302);
 
             Assert.Equal("100 Main St, Austin, TX 78701", pointInParcel.FullAddressQuick);
-            Assert.Equal(-97.7395, pointInParcel.Longitude);
+            Assert.Equal(-97.7396, pointInParcel.Longitude);
             Assert.Equal(new[] { "7", "Oak Ave", "78703" }, new[] { parcelOnly.StreetNumber, parcelOnly.StreetName, parcelOnly.PostCode });
             Assert.Equal("200 Elm St, Austin, TX 78701", nearPoint.FullAddressQuick);
             Assert.Null(_store.ReverseGeocode(40.0, -100.0));

@@ -22,7 +22,7 @@ namespace GeoAddressStore.Tests
 
         public const string ZipcodeCsv = "zip,city,state\n78701,AUSTIN,TX\n78702,AUSTIN,TX\n,NOWHERE,TX\n";
         public const string AddressCsv = "id,source,lng,lat,number,street,unit,city,state,postcode\n"
-            + "1,test,-97.7395,30.2705,100,Main St,,Austin,TX,78701\n"
+            + "1,test,-97.7396,30.2704,100,Main St,,Austin,TX,78701\n"
             + "2,test,-97.7300,30.2705,200,Elm St,,,,78701\n"
             + "3,test,not-a-number,30.27,1,Bad Row,,,,\n";
 
