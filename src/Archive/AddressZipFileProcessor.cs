@@ -1,3 +1,4 @@
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
@@ -49,12 +50,20 @@ namespace GeoAddressStore.Archive
                     {
                         return false;
                     }
-                    // Reading the whole entry makes a wrong password fail here.
+                    // A wrong password fails while the entry is read. The traditional encryption
+                    // checks the password by one header byte only, so its content is also checked
+                    // against the entry's CRC; AES entries check it themselves.
+                    Crc32 crc = new Crc32();
                     using (Stream licenseStream = zipFile.GetInputStream(licenseEntry))
                     {
-                        licenseStream.CopyTo(Stream.Null);
+                        byte[] buffer = new byte[4096];
+                        int count;
+                        while ((count = licenseStream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            crc.Update(new ArraySegment<byte>(buffer, 0, count));
+                        }
                     }
-                    return true;
+                    return licenseEntry.AESKeySize > 0 || crc.Value == licenseEntry.Crc;
                 }
             }
             catch (Exception)

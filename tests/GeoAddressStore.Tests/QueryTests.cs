@@ -1,4 +1,5 @@
 using GeoAddressStore.Addresses;
+using GeoAddressStore.MongoDbObjects;
 using GeoAddressStore.Parcels;
 using GeoAddressStore.Zipcodes;
 using System.Collections.Generic;
@@ -53,6 +54,15 @@ namespace GeoAddressStore.Tests
             Assert.Equal(new[] { "P1" }, _store.GetParcelsInRegion(30.2701, -97.7399, 30.2702, -97.7398, 10).Select(p => p.Parcel_Id));
             Assert.Empty(_store.GetParcelsInRegion(31, -98, 31.1, -97.9, 10));
             Assert.Empty(_store.GetAddressesInRegion(31, -98, 31.1, -97.9, 10));
+        }
+
+        [Fact]
+        public void OnlyWellFormedGeometryIsValid()
+        {
+            var parcels = (ParcelLookupEngine)_store.ParcelLookup;
+
+            Assert.True(parcels.IndexGeometryIsValid(new GeoPolygon(30.27, -97.74, 30.271, -97.739).AsGeoMultiPolygon().AsCustomBsonDocument()));
+            Assert.False(parcels.IndexGeometryIsValid(MongoDB.Bson.BsonDocument.Parse("{ type: 'Polygon', coordinates: [[[0, 0], [1, 1], [1, 0], [0, 1], [0, 0]]] }")));
         }
 
         [Fact]

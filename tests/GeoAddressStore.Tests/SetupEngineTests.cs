@@ -1,4 +1,5 @@
 using GeoAddressStore.Archive;
+using GeoAddressStore.MongoDbObjects;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System;
@@ -79,9 +80,26 @@ namespace GeoAddressStore.Tests
 
             Assert.Equal(2, count);
             Assert.Contains("text index required", error.Message);
-            var errorLog = new MongoClient(new MongoClientSettings() { Server = new MongoServerAddress(StandInStore.Host, _standIn.Port) })
-                .GetDatabase(databaseName).GetCollection<BsonDocument>("SetupErrorLog");
+            var client = new MongoClient(new MongoClientSettings() { Server = new MongoServerAddress(StandInStore.Host, _standIn.Port) });
+            var errorLog = client.GetDatabase(databaseName).GetCollection<BsonDocument>("SetupErrorLog");
             Assert.Equal(error.Message, errorLog.Find(new BsonDocument()).Single()["Message"].AsString);
+
+            try
+            {
+                try
+                {
+                    throw new Exception("inner");
+                }
+                catch (Exception inner)
+                {
+                    throw new InvalidOperationException("outer", inner);
+                }
+            }
+            catch (Exception thrown)
+            {
+                new MongoSetupErrorLog(client, client.GetDatabase(databaseName)).RecordSetupError(thrown);
+            }
+            Assert.Equal("inner", errorLog.Find(new BsonDocument("Message", "outer")).Single()["InnerException_Message"].AsString);
         }
 
         [Fact]

@@ -41,6 +41,19 @@ namespace GeoAddressStore.Tests
         }
 
         [Fact]
+        public void OriginalFieldsAreCopiedWhenAsked()
+        {
+            var converter = new ShapeFileBsonConverter(TestData.WriteParcelShapefile(TestData.NewFolder()), new ShapeFeatureDataReader());
+
+            BsonDocument first = converter.ParcelsAsBsonDocuments("ParcelGeography", true).First();
+
+            Assert.Equal("P1", first["PARCEL_ID_original"].AsString);
+            Assert.Equal("MAIN", first["ADDR_STREE"].AsString);
+            Assert.Equal("78701", first["ZIP_CODE"].AsString);
+            Assert.False(first.Contains("SITUS"));
+        }
+
+        [Fact]
         public void TheShapefileIsCheckedForAddressFieldsAndBounded()
         {
             var converter = new ShapeFileBsonConverter(TestData.WriteParcelShapefile(TestData.NewFolder()), new ShapeFeatureDataReader());
