@@ -24,6 +24,10 @@ namespace MongoStandIn
         private static readonly GeometryFactory _geometryFactory = new GeometryFactory();
         private readonly StoredCollection _collection;
         private bool _hasNear;
+        /// <summary>
+        /// The query's geometries, parsed once by Check and keyed by their GeoJSON.
+        /// </summary>
+        private readonly Dictionary<BsonValue, Geometry> _queryGeometries = new Dictionary<BsonValue, Geometry>();
         private double _nearDistance;
 
         public QueryMatcher(StoredCollection collection)
@@ -77,13 +81,13 @@ namespace MongoStandIn
                         {
                             throw new ArgumentException("unable to find index for $geoNear query");
                         }
-                        ParseGeometry(condition["$near"]["$geometry"]);
+                        AddQueryGeometry(condition["$near"]["$geometry"]);
                     }
                     foreach (string geoOperator in new[] { "$geoWithin", "$geoIntersects" })
                     {
                         if (condition.Contains(geoOperator))
                         {
-                            ParseGeometry(condition[geoOperator]["$geometry"]);
+                            AddQueryGeometry(condition[geoOperator]["$geometry"]);
                         }
                     }
                 }
@@ -230,17 +234,22 @@ namespace MongoStandIn
             {
                 return false;
             }
-            Geometry point = ParseGeometry(near["$geometry"]);
+            Geometry point = _queryGeometries[near["$geometry"]];
             Coordinate[] nearestPoints = DistanceOp.NearestPoints(stored, point);
             _nearDistance = stored.Covers(point) ? 0 : SphereDistanceMeters(nearestPoints[0], nearestPoints[1]);
             return _nearDistance >= near.GetValue("$minDistance", 0).ToDouble()
                 && _nearDistance <= near.GetValue("$maxDistance", double.MaxValue).ToDouble();
         }
 
-        private static bool MatchesGeometry(BsonValue value, BsonValue queryGeometry, Func<Geometry, Geometry, bool> test)
+        private bool MatchesGeometry(BsonValue value, BsonValue queryGeometry, Func<Geometry, Geometry, bool> test)
         {
             Geometry stored = TryParseGeometry(value);
-            return stored != null && test(ParseGeometry(queryGeometry), stored);
+            return stored != null && test(_queryGeometries[queryGeometry], stored);
+        }
+
+        private void AddQueryGeometry(BsonValue queryGeometry)
+        {
+            _queryGeometries[queryGeometry] = ParseGeometry(queryGeometry);
         }
 
         private static double SphereDistanceMeters(Coordinate a, Coordinate b)
