@@ -46,9 +46,9 @@ namespace GeoAddressStore.MongoDbObjects
             try
             {
                  var document = new BsonDocument();
-                 // "{0:u}" gives a sortable form such as "2000-01-31 13:05:00Z", but DateTime.Now
-                 // is local time, so the trailing Z does not mean UTC here.
-                 document.Add("TimeStamp", string.Format("{0:u}",DateTime.Now));
+                 // "{0:u}" gives a sortable form such as "2000-01-31 13:05:00Z"; the time is taken
+                 // in UTC, as the trailing Z says.
+                 document.Add("TimeStamp", string.Format("{0:u}",DateTime.UtcNow));
                  document.Add("Message", message);
                  document.Add("Source", source);
                 
@@ -69,7 +69,7 @@ namespace GeoAddressStore.MongoDbObjects
             try
             {
                 var document = new BsonDocument();
-                document.Add("TimeStamp", string.Format("{0:u}", DateTime.Now));
+                document.Add("TimeStamp", string.Format("{0:u}", DateTime.UtcNow));
                 document.Add("Message", exception.Message);
                 document.Add("Source", exception.Source);
                 document.Add("StackTrace", exception.StackTrace);

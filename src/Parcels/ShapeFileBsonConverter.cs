@@ -562,11 +562,13 @@ namespace GeoAddressStore.Parcels
         /// </summary>
         public GeoEnvelope GetBounds()
         {
-            var shpDataReader = new ShapeDataReader(_shapeFilePath);
-            var ntsBoundingBox = shpDataReader.ShapefileBounds;
+            using (var shpDataReader = new ShapeDataReader(_shapeFilePath))
+            {
+                var ntsBoundingBox = shpDataReader.ShapefileBounds;
 
-            // The Y bounds are passed before the X bounds.
-            return new GeoEnvelope(ntsBoundingBox.MinY, ntsBoundingBox.MaxY, ntsBoundingBox.MinX, ntsBoundingBox.MaxX);
+                // The Y bounds are passed before the X bounds.
+                return new GeoEnvelope(ntsBoundingBox.MinY, ntsBoundingBox.MaxY, ntsBoundingBox.MinX, ntsBoundingBox.MaxX);
+            }
         }
 
         /// <summary>
