@@ -131,9 +131,9 @@ namespace GeoAddressStore
         {
             get
             {
-                // InteriorPoint of a ring lies on the ring's line, not inside its area. Building
-                // the ring throws when the set is not closed or has too few points.
-                Point centerPoint = this.AsNTSLinearRing().InteriorPoint;
+                // The ring is taken as a polygon, so the point lies inside its area, not on its
+                // line. Building the ring throws when the set is not closed or has too few points.
+                Point centerPoint = new Polygon(this.AsNTSLinearRing()).InteriorPoint;
 
                 return new GeoCoordinate(centerPoint.X, centerPoint.Y);
             }
@@ -194,9 +194,9 @@ namespace GeoAddressStore
         {
             get
             {
-                // Three entries pass this check, yet a closed ring needs at least four, since the
-                // first point is repeated at the end.
-                return this.Count > 2;
+                // A closed ring needs at least four entries, since the first point is repeated at
+                // the end.
+                return this.Count > 3;
             }
         }
 

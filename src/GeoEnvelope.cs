@@ -135,11 +135,13 @@ namespace GeoAddressStore
             {
                 // The reverse test catches one box lying wholly inside the other, where none of
                 // the other box's corners fall in this one. Two boxes that cross like a plus sign
-                // have no corner inside each other and give false.
+                // have no corner inside each other, so their ranges are compared on both axes.
                 if (otherEnvelope.ContainsCoordinate(this.NW) ||
                     otherEnvelope.ContainsCoordinate(this.NE) ||
                     otherEnvelope.ContainsCoordinate(this.SW) ||
-                    otherEnvelope.ContainsCoordinate(this.SE)
+                    otherEnvelope.ContainsCoordinate(this.SE) ||
+                    (this.MinLatitude <= otherEnvelope.MaxLatitude && otherEnvelope.MinLatitude <= this.MaxLatitude &&
+                    this.MinLongitude <= otherEnvelope.MaxLongitude && otherEnvelope.MinLongitude <= this.MaxLongitude)
                     )
                 {
                     overlaps = true;

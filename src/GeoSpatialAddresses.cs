@@ -500,7 +500,7 @@ namespace GeoAddressStore
                         List<ParcelLocation> pl = _parcelLookupEngine.getParcelListNearPoint(item.Latitude, item.Longitude, 1, 1);
                         if (pl.Count > 0)
                         {
-                            if (!string.IsNullOrEmpty(pl[0].parcelAddress.PostCode))
+                            if (pl[0].parcelAddress != null && !string.IsNullOrEmpty(pl[0].parcelAddress.PostCode))
                             {
                                 if (pl[0].parcelAddress.PostCode == zip)
                                 {

@@ -231,9 +231,9 @@ namespace GeoAddressStore
                 }
                 catch (System.Exception x)
                 {
-                    // A failing archive is skipped and the loop continues with the next, leaving
-                    // it unrecorded and its temp folder in place.
-                    var m = x.Message;
+                    // A failing archive is reported as an error and skipped; the loop continues with
+                    // the next, leaving it unrecorded and its temp folder in place.
+                    if (StatusUpdate != null) StatusUpdate(this, new StatusUpdateEventArgs() { HasError = true, Message = x.Message });
                 }
             }
         }
@@ -324,8 +324,8 @@ namespace GeoAddressStore
 
         #region static methods
         /// <summary>
-        /// Reads the cluster state once right after creating the client; with a 2 s timeout this
-        /// reports whether a connection was already up at that moment.
+        /// Pings the server, so the client has connected before the cluster state is read; an
+        /// unreachable server gives false after the 2 s timeout.
         /// </summary>
         public static bool IsMongoDbInstalled(string mongoDbHost, int mongoDbPort)
         {
@@ -338,6 +338,7 @@ namespace GeoAddressStore
                 settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(2000);
                 settings.Server = new MongoServerAddress(mongoDbHost, mongoDbPort);
                 var client = new MongoClient(settings);
+                client.GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("ping", 1));
                 var status = client.Cluster.Description.State;
                 if (status == ClusterState.Connected)
                 {
@@ -389,6 +390,7 @@ namespace GeoAddressStore
                 settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(2000);
                 settings.Server = new MongoServerAddress(mongoDbHost, mongoDbPort);
                 var client = new MongoClient(settings);
+                client.GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("ping", 1));
                 var status = client.Cluster.Description.State;
 
                 //is mongo

@@ -47,7 +47,8 @@ namespace GeoAddressStore.Addresses
         }
         public bool IsValid { get; set; } = true;
         /// <summary>
-        /// Columns 0 and 1 are skipped; columns 2 and 3 are longitude then latitude. A short line
+        /// Columns 0 and 1 are skipped; columns 2 and 3 are longitude then latitude, read with a
+        /// dot as the decimal separator whatever the machine's culture. A short line
         /// or a number that fails to parse is caught, and the address comes back with IsValid false
         /// and whatever fields were set before the failure.
         /// </summary>
@@ -61,8 +62,8 @@ namespace GeoAddressStore.Addresses
                 // column.
                 string[] values = csvLine.Split(',');
 
-                double lng = Convert.ToDouble(values[2]);
-                double lat = Convert.ToDouble(values[3]);
+                double lng = Convert.ToDouble(values[2], CultureInfo.InvariantCulture);
+                double lat = Convert.ToDouble(values[3], CultureInfo.InvariantCulture);
 
                 Address.Longitude = lng;
                 Address.Latitude = lat;

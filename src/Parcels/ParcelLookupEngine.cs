@@ -163,9 +163,8 @@ namespace GeoAddressStore.Parcels
                 {
                     ParcelLocation parcelLocation = getParcelLocationFromBsonDocument(bsonDoc);
                     // getParcelLocationFromBsonDocument never returns null. A document without
-                    // geometry, or with an address that failed to parse, throws below, and the
-                    // catch then ends the whole loop.
-                    if (parcelLocation != null)
+                    // geometry, or with an address that failed to parse, is skipped.
+                    if (parcelLocation != null && parcelLocation.ParcelMultiPolygon != null && parcelLocation.parcelAddress != null)
                     {
                         GeoCoordinate interiorCoord = parcelLocation.ParcelMultiPolygon.InteriorCoordinate;
                         AddressLocation addressLocation = parcelLocation.parcelAddress;

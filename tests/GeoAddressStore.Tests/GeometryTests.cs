@@ -44,6 +44,7 @@ namespace GeoAddressStore.Tests
             Assert.False(open.IsValid);
             open.Add(new GeoCoordinate(0, 0));
             Assert.True(open.IsValid);
+            Assert.False(new GeoCoordinates(new List<GeoCoordinate> { new GeoCoordinate(0, 0), new GeoCoordinate(1, 0), new GeoCoordinate(0, 0) }).IsValid);
             Assert.False(new GeoPolygon(0, 0, 95, 1).IsValid);
             Assert.False(new GeoMultiPolygon().IsValid);
         }
@@ -57,6 +58,7 @@ namespace GeoAddressStore.Tests
             Assert.True(envelope.OverlapsRegion(new GeoEnvelope(2, 3, 2, 3)));
             Assert.True(new GeoEnvelope(2, 3, 2, 3).OverlapsRegion(envelope));
             Assert.False(envelope.OverlapsRegion(new GeoEnvelope(11, 12, 0, 10)));
+            Assert.True(new GeoEnvelope(4, 6, 0, 10).OverlapsRegion(new GeoEnvelope(0, 10, 4, 6)));
             GeoEnvelope merged = envelope.MergeWithEnvelope(new GeoEnvelope(5, 20, -5, 3));
             Assert.Equal(new[] { 0.0, 20, -5, 10 }, new[] { merged.MinLatitude, merged.MaxLatitude, merged.MinLongitude, merged.MaxLongitude });
         }

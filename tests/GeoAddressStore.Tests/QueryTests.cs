@@ -1,7 +1,10 @@
 using GeoAddressStore.Addresses;
+using GeoAddressStore.Archive;
 using GeoAddressStore.MongoDbObjects;
 using GeoAddressStore.Parcels;
 using GeoAddressStore.Zipcodes;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -30,6 +33,31 @@ namespace GeoAddressStore.Tests
             Assert.Contains(results, r => r.Longitude == -97.7396 && r.Latitude == 30.2704);
             Assert.Contains(results, r => r.Longitude > -97.740 && r.Longitude < -97.739 && r.Longitude != -97.7396);
             Assert.Empty(_store.Geocode("Main St", "Austin", "TX", "78701", 5));
+        }
+
+        [Fact]
+        public void GeocodeSkipsParcelsWithoutGeometryOrAReadableAddress()
+        {
+            var store = new GeoSpatialAddresses(StandInStore.Host, _standIn.Port, "unreadable");
+            store.AddressLookup.DropReAddCollection();
+            store.AddressLookup.CreateGeoSpatialndex();
+            store.AddressLookup.CreateTextIndex();
+            store.ParcelLookup.DropReAddCollection();
+            store.ParcelLookup.CreateGeoSpatialndex();
+            store.ParcelLookup.CreateTextIndex();
+            long count = 0;
+            store.LoadAddressCsvFileFromStream(new ZipfileStreamItem() { FileName = "addresses.csv", FileStream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("id\n1,test,-97.7300,30.2705,100,Main St,,Austin,TX,78799\n")) }, ref count);
+            var client = new MongoClient(new MongoClientSettings() { Server = new MongoServerAddress(StandInStore.Host, _standIn.Port) });
+            client.GetDatabase("unreadable").GetCollection<BsonDocument>("Parcel").InsertMany(new[]
+            {
+                new BsonDocument { { "StreetNumber", "100" }, { "StreetName", "Main St" }, { "PostCode", "78799" } },
+                new BsonDocument { { "ParcelGeography", new GeoPolygon(30.27, -97.740, 30.271, -97.739).AsGeoMultiPolygon().AsCustomBsonDocument() }, { "StreetNumber", "100" }, { "StreetName", "Main St" }, { "PostCode", "78799" } },
+                new BsonDocument { { "ParcelGeography", new GeoPolygon(30.27, -97.7305, 30.271, -97.7295).AsGeoMultiPolygon().AsCustomBsonDocument() }, { "StreetNumber", 100 } },
+            });
+
+            AddressLocation result = Assert.Single(store.Geocode("100 Main St", "Austin", "TX", "78799", 5));
+
+            Assert.InRange(result.Longitude, -97.740, -97.739);
         }
 
         [Fact]

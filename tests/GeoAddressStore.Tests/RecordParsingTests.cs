@@ -1,6 +1,7 @@
 using GeoAddressStore.Addresses;
 using GeoAddressStore.States;
 using GeoAddressStore.Zipcodes;
+using System.Globalization;
 using Xunit;
 
 namespace GeoAddressStore.Tests
@@ -31,6 +32,16 @@ namespace GeoAddressStore.Tests
             Assert.Equal("100 Main St Apt 2, Austin, TX 78701", address.FullAddressQuick);
             Assert.False(AddressLocation.FromCsv("1,x,abc,30.25,100,Main St,,Austin,TX,78701").IsValid);
             Assert.False(AddressLocation.FromCsv("1,x,-97.5,30.25,100").IsValid);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(-97.5, AddressLocation.FromCsv("1,x,-97.5,30.25,100,Main St,,Austin,TX,78701").Longitude);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -63,6 +63,14 @@ namespace GeoAddressStore.Tests
             Assert.Contains(_standIn.ReloadProgress, e => e.Message.StartsWith("Loading Zipcode Records"));
             Assert.Contains(_standIn.ReloadProgress, e => e.Message.StartsWith("Loading Address Records"));
             Assert.Contains(_standIn.ReloadProgress, e => e.Message.StartsWith("Loading Address Parcels"));
+
+            MongoDbSetupEngine locked = _standIn.NewSetupEngine(TestData.NewFolder(), "locked", true);
+            locked.ImportFromFile(TestData.WriteArchive(TestData.NewFolder()), TestData.Password, TestData.LicenseEntry);
+            StatusUpdateEventArgs error = null;
+            locked.StatusUpdate += (s, e) => error = e.HasError ? e : error;
+            locked.ReloadAllAddressAssets("wrong");
+            Assert.NotNull(error);
+            Assert.False(Assert.Single(locked.ImportedZipFiles).IsInMongoDb);
         }
 
         [Fact]
@@ -119,6 +127,17 @@ namespace GeoAddressStore.Tests
         public void TheServerChecksAnswerForTheStandInAndNotForADeadPort()
         {
             int deadPort = StandInStore.UnusedPort();
+            using (var fresh = new MongoStandIn.StandInServer(0))
+            using (var freshWithDatabase = new MongoStandIn.StandInServer(0))
+            {
+                fresh.Start();
+                freshWithDatabase.Start();
+                new MongoClient(new MongoClientSettings() { Server = new MongoServerAddress(StandInStore.Host, freshWithDatabase.Port) })
+                    .GetDatabase("fresh").GetCollection<BsonDocument>("items").InsertOne(new BsonDocument("a", 1));
+
+                Assert.True(MongoDbSetupEngine.IsMongoDbInstalled(StandInStore.Host, fresh.Port));
+                Assert.True(MongoDbSetupEngine.DoesMongoDbDatabaseExist(StandInStore.Host, freshWithDatabase.Port, "fresh"));
+            }
 
             Assert.True(MongoDbSetupEngine.IsMongoDbInstalled(StandInStore.Host, _standIn.Port));
             Assert.True(MongoDbSetupEngine.CheckIsMongoLiveWithPing(StandInStore.Host, _standIn.Port, StandInStore.DatabaseName, 5000));
