@@ -442,7 +442,6 @@ namespace GeoAddressStore
             // leave empty words after Split.
             string streetTrimmed = street.Replace(".", " ").Replace(",", " ").Replace("  ", " ").Trim();
             string streetImportantPart="";
-            string postcode = "";
             string stateAbbr = state;
 
             if (!string.IsNullOrEmpty(streetTrimmed))
@@ -623,7 +622,6 @@ namespace GeoAddressStore
         protected virtual void OnStatusUpdate(float percentComplete, bool hasError, string Message)
         {
             StatusUpdateEventArgs e = new StatusUpdateEventArgs() { PercentComplete = percentComplete, HasError = hasError, Message = Message };
-            EventHandler<StatusUpdateEventArgs> handler = StatusUpdate;
             if (StatusUpdate != null)
             {
                 StatusUpdate(this, e);

@@ -50,7 +50,7 @@ namespace GeoAddressStore.Addresses
                 {
                     itemCount += tmpCount;
                     tmpCount = 0;
-                    float thisPercentComplete = ((float)itemCount / (float)totalItemCount);
+                    float thisPercentComplete = ((float)itemCount / totalItemCount);
                     this.OnStatusUpdate(thisPercentComplete, false, string.Format("Loading Address Records: {0}", _csvFileName));
                     dtLastUpdate = System.DateTime.Now;
                 }

@@ -19,14 +19,14 @@ namespace GeoAddressStore.Addresses
                 // Lower-casing first makes ToTitleCase recase all-capital names, which it would
                 // otherwise leave as they are; the "en-US" culture keeps the result the same on
                 // every machine.
-                string streetNameTitleCase = ""; TextInfo myTI = new CultureInfo("en-US", false).TextInfo; streetNameTitleCase = myTI.ToTitleCase(StreetName.ToLower()); return streetNameTitleCase; 
+                TextInfo myTI = new CultureInfo("en-US", false).TextInfo; return myTI.ToTitleCase(StreetName.ToLower()); 
             } 
         }
         public string Unit { get; set; } = "";
         public string City { get; set; } = "";
         public string CityTitleCase { 
             get { 
-                string cityTitleCase = ""; TextInfo myTI = new CultureInfo("en-US", false).TextInfo; cityTitleCase = myTI.ToTitleCase(City.ToLower()); return cityTitleCase; 
+                TextInfo myTI = new CultureInfo("en-US", false).TextInfo; return myTI.ToTitleCase(City.ToLower()); 
             } }
         public string State { get; set; } = "";
         public string PostCode { get; set; } = "";

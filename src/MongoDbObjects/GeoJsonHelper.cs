@@ -50,11 +50,8 @@ namespace GeoAddressStore.MongoDbObjects
         public static GeoPolygon GeoPolygonFromGeoJsonPolygonCoordinates(GeoJsonPolygonCoordinates<GeoJson2DGeographicCoordinates> polygonCoordinates)
         {
             GeoCoordinates exteriorCoordinates = GeoCoordinatesFromRingCoordinates(polygonCoordinates.Exterior);
-            List<GeoCoordinates> holes = new List<GeoCoordinates>();
-
-            // The empty list created above is replaced, so a polygon always gets a non-null hole
-            // list.
-            holes = GeoCoordinatesListFromRingCoordinatesList(polygonCoordinates.Holes);
+            // The conversion always returns a list, so a polygon always gets a non-null hole list.
+            List<GeoCoordinates> holes = GeoCoordinatesListFromRingCoordinatesList(polygonCoordinates.Holes);
             return new GeoPolygon(exteriorCoordinates, holes);
         }
 
@@ -98,8 +95,7 @@ namespace GeoAddressStore.MongoDbObjects
             var geoJsonCoordinates = geoCoordinates.AsGeoJson2DGeographicCoordinates();
             // The driver's ring type may reject rings that are too short or not closed, and that
             // error reaches the caller.
-            GeoJsonLinearRingCoordinates<GeoJson2DGeographicCoordinates> ReturnValue = new GeoJsonLinearRingCoordinates<GeoJson2DGeographicCoordinates>(geoJsonCoordinates);
-            return ReturnValue;
+            return new GeoJsonLinearRingCoordinates<GeoJson2DGeographicCoordinates>(geoJsonCoordinates);
         }
         public static IEnumerable<GeoJsonLinearRingCoordinates<GeoJson2DGeographicCoordinates>> AsGeoJsonLinearRingCoordinatesIEnumerable(this List<GeoCoordinates> geoCoordinatesList)
         {
@@ -116,7 +112,7 @@ namespace GeoAddressStore.MongoDbObjects
         {
             // Create the geoJson data
             var exterior = geoPolygon.ExteriorGeoCoordinates.AsGeoJsonLinearRingCoordinates();
-            GeoJsonPolygonCoordinates<GeoJson2DGeographicCoordinates> ReturnValue = new GeoJsonPolygonCoordinates<GeoJson2DGeographicCoordinates>(exterior);
+            GeoJsonPolygonCoordinates<GeoJson2DGeographicCoordinates> ReturnValue;
 
             // Create the geoJson data
             if (geoPolygon.Holes != null && geoPolygon.Holes.Count > 0)

@@ -196,10 +196,7 @@ namespace GeoAddressStore.MongoDbObjects
                 bArray.Add(zipCode);
             }
 
-            BsonDocument bdzipCodes = new BsonDocument("$in",bArray);
-            BsonDocument bdPostCode = new BsonDocument("PostCode", bdzipCodes);
-
-            return bdPostCode;
+            return new BsonDocument("PostCode", new BsonDocument("$in",bArray));
         }
 
         /// <summary>

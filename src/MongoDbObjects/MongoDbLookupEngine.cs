@@ -93,9 +93,6 @@ namespace GeoAddressStore.MongoDbObjects
             e.HasError = hasError;
             e.Message = Message;
 
-            // The handler copy is not what gets invoked; the event is read again for the null
-            // check and the call.
-            EventHandler<StatusUpdateEventArgs> handler = StatusUpdate;
             if (StatusUpdate != null)
             {
                 StatusUpdate(this, e);

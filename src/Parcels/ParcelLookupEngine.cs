@@ -192,8 +192,6 @@ namespace GeoAddressStore.Parcels
             ParcelLocation parcelLocation = new ParcelLocation();
             try
             {
-                AddressLocation addressLocation = new AddressLocation();
-
                 if (bsonDoc.Names.Contains(GeoSpatialColumnName))
                 {
                     var parcelGeography = bsonDoc[GeoSpatialColumnName];

@@ -60,11 +60,10 @@ namespace GeoAddressStore.Parcels
                             break;
                     } 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // A failure on one entry leaves that component null, and the other entries are
                     // still processed.
-                    string test = e.Message;
                 }
             }
             // Components that were not found are passed in as null.

@@ -93,7 +93,6 @@ namespace GeoAddressStore.Parcels
                     OnStatusUpdate(thisPercentComplete, false, $"Loading Address Parcels: {shapeFileSimple}");
                     dtLastUpdate = DateTime.Now;
                 }
-                bsonDocument = null;
             }
         }
 
@@ -337,9 +336,8 @@ namespace GeoAddressStore.Parcels
         /// </summary>
         GeoPolygon GetGeoPolygonFromPolygon(NetTopologySuite.Geometries.Polygon polygon)
         {
-            GeoPolygon ReturnValue = null;
             var exteriorCoordinateList = getGeoCoordinatesListFromCoordinateArray(polygon.ExteriorRing.Coordinates);
-            ReturnValue = new GeoPolygon(exteriorCoordinateList);
+            GeoPolygon ReturnValue = new GeoPolygon(exteriorCoordinateList);
 
             foreach (var linearRing in polygon.Holes)
             {
@@ -356,8 +354,7 @@ namespace GeoAddressStore.Parcels
             {
                 // X is passed first and Y second, the same order GeoJsonHelper uses for longitude
                 // then latitude.
-                GeoCoordinate bCoordinate = new GeoCoordinate(coordinate.X, coordinate.Y);
-                ReturnValue.Add(bCoordinate);
+                ReturnValue.Add(new GeoCoordinate(coordinate.X, coordinate.Y));
             }
             return ReturnValue;
         }
@@ -428,7 +425,6 @@ namespace GeoAddressStore.Parcels
                     string StreetTypeAndRoad = (((sr_st + " " + st_01).Trim() +
                         " " + st_02).Trim() +
                         " " + st_03).Trim();
-                    StreetTypeAndRoad = StreetTypeAndRoad.Trim();
                     // A bare road prefix with no name or number is not a usable street.
                     switch (StreetTypeAndRoad.ToUpper())
                     {
@@ -583,7 +579,6 @@ namespace GeoAddressStore.Parcels
                 HasError = hasError,
                 Message = Message
             };
-            EventHandler<StatusUpdateEventArgs> handler = StatusUpdate;
             if (StatusUpdate != null) StatusUpdate(this, e);
         }
         public event EventHandler<StatusUpdateEventArgs> StatusUpdate;

@@ -22,14 +22,11 @@ namespace GeoAddressStore.Zipcodes
         {
             get
             {
-                string returnString = "";
-
                 //mixed cse is better for UI
                 System.Globalization.TextInfo textInfo = new System.Globalization.CultureInfo("en-US", false).TextInfo;
                 // Lowercased first because ToTitleCase leaves all-caps words unchanged; "NEW YORK"
                 // becomes "New York". Throws if City is null.
-                returnString = textInfo.ToTitleCase(this.City.ToLower());
-                return returnString;
+                return textInfo.ToTitleCase(this.City.ToLower());
             }
         }
 
@@ -151,12 +148,10 @@ namespace GeoAddressStore.Zipcodes
                 {
                     itemCount += tmpCount;
                     tmpCount = 0;
-                    float thisPercentComplete = ((float)itemCount / (float)totalItemCount);
+                    float thisPercentComplete = ((float)itemCount / totalItemCount);
                     this.OnStatusUpdate(thisPercentComplete, false, string.Format("Loading Zipcode Records: {0}", ZipPathSimple));
                     dtLastUpdate = System.DateTime.Now;
                 }
-
-                zipItem = null; //done w/ item
             }
         }
 
@@ -199,7 +194,6 @@ namespace GeoAddressStore.Zipcodes
         public virtual void OnStatusUpdate(float percentComplete, bool hasError, string Message)
         {
             StatusUpdateEventArgs updateEventArgs = new StatusUpdateEventArgs { PercentComplete = percentComplete, HasError = hasError, Message = Message };
-            EventHandler<StatusUpdateEventArgs> Status = this.StatusUpdate;
             if (this.StatusUpdate != null)
             {
                 this.StatusUpdate(this, updateEventArgs);

@@ -84,8 +84,6 @@ namespace GeoAddressStore.Zipcodes
               
         public List<string> zipCodesForCityState(string city, string state, int MaxRecords)
         {
-            var zipCodes = new List<string>();
-
             BsonDocument cityState;
             if (string.IsNullOrEmpty(state))
             {
@@ -115,8 +113,7 @@ namespace GeoAddressStore.Zipcodes
             // \\W — Not a word.
             // [abc] — Set contains character a, b or c.   [^abc] — Set does not contain character a, b or c.
 
-            zipCodes = _collection.Find(cityState).Limit(MaxRecords).ToList().Select(bson => getZipCityStateFromBsonDocument(bson)).Select(z => z.Zip).ToList();
-            return zipCodes;
+            return _collection.Find(cityState).Limit(MaxRecords).ToList().Select(bson => getZipCityStateFromBsonDocument(bson)).Select(z => z.Zip).ToList();
         }
 
         //
