@@ -252,7 +252,7 @@ namespace GeoAddressStore
         public AddressLocation ReverseGeocode(double lat, double lng)
         {
             AddressLocation addressLocationResult = null;
-            GeoCoordinate reverseGeoType = new GeoCoordinate(lng, lat);
+            GeoCoordinate reverseGeoCoordinate = new GeoCoordinate(lng, lat);
             try
             {
                 bool hasParcelAddressResult = false;
@@ -266,21 +266,21 @@ namespace GeoAddressStore
                     hasParcelAddressResult = getAddressFromParcelsBson(parcelBsonDocuments, lat, lng, out parcelAddressLocation, out parcelLocation);
                 }
 
-                bool carryNextDetermine=false;
+                bool pointIsInParcel=false;
                 // The parcel answer is taken directly only when the query point lies inside the
                 // chosen parcel's polygon. Otherwise it has to compete with the nearest address
                 // point.
                 if (parcelLocation != null)
                 {
-                    if (parcelLocation.ParcelMultiPolygon.Contains(reverseGeoType))
+                    if (parcelLocation.ParcelMultiPolygon.Contains(reverseGeoCoordinate))
                     {
-                        carryNextDetermine = true;
+                        pointIsInParcel = true;
                     }
                 }
 
                 bool hasPointAddress=false;
                 bool hasAddressResult = false;
-                if (carryNextDetermine && parcelAddressLocation != null)//Parcel look up provide valid result otherwise try address lookup
+                if (pointIsInParcel && parcelAddressLocation != null)//Parcel look up provide valid result otherwise try address lookup
                 {
                     addressLocationResult = parcelAddressLocation;
                     hasAddressResult = true;
@@ -306,9 +306,9 @@ namespace GeoAddressStore
                     }
                     else if (hasPointAddress && hasParcelAddressResult)//should determine if addresspoint is close to parcel or vice versa
                     {
-                        GeoCoordinate addressGeoType = new GeoCoordinate(pointAddressLocation.Longitude, pointAddressLocation.Latitude);
-                        double flatDistanceAddressPointToReverseGeoPoint = reverseGeoType.DistanceToKm(addressGeoType);
-                        double flatDistanceParcelPointToReverseGeoPoint = parcelLocation.ParcelMultiPolygon.DistanceToKm(reverseGeoType);
+                        GeoCoordinate addressGeoCoordinate = new GeoCoordinate(pointAddressLocation.Longitude, pointAddressLocation.Latitude);
+                        double flatDistanceAddressPointToReverseGeoPoint = reverseGeoCoordinate.DistanceToKm(addressGeoCoordinate);
+                        double flatDistanceParcelPointToReverseGeoPoint = parcelLocation.ParcelMultiPolygon.DistanceToKm(reverseGeoCoordinate);
                         if (flatDistanceAddressPointToReverseGeoPoint > flatDistanceParcelPointToReverseGeoPoint)
                         {
                             addressLocationResult = parcelAddressLocation;

@@ -248,13 +248,13 @@ namespace GeoAddressStore
             _totalRecordsAdded += currentLoaded;
         }
 
-        //Live CSV stream Processing, a few at a time
+        //Live shapefile stream Processing, a few at a time
         private void ZipFile_OnShapefileParcelsStreams(object sender, ShapefileParcelsWrapper e)
         {
-            var csvFileStreamList = e.ShapeFileStreamItems;
+            var shapeFileStreamList = e.ShapeFileStreamItems;
             _geoSpatialAddresses.FileItemNumber++;
             long currentLoaded = 0;
-            _geoSpatialAddresses.LoadParcelShapeFileFromStreamList(csvFileStreamList, ref currentLoaded);
+            _geoSpatialAddresses.LoadParcelShapeFileFromStreamList(shapeFileStreamList, ref currentLoaded);
             _totalRecordsAdded += currentLoaded;
         }
 

@@ -27,24 +27,24 @@ namespace GeoAddressStore.Addresses
         {
             try
             {
-                int increment = 100000;
-                BulkWriteOptions bo = new BulkWriteOptions();
-                bo.IsOrdered = false; 
-                bo.BypassDocumentValidation = false;
+                int bulkInsertSize = 100000;
+                BulkWriteOptions bulkWriteOptions = new BulkWriteOptions();
+                bulkWriteOptions.IsOrdered = false; 
+                bulkWriteOptions.BypassDocumentValidation = false;
 
                 List<MongoDB.Driver.WriteModel<MongoDB.Bson.BsonDocument>> jobs = new List<MongoDB.Driver.WriteModel<MongoDB.Bson.BsonDocument>>();
                 int count = 0;
-                foreach (var ParcelBson in AddressProvider.AddressRecordsAsBsonDocuments(GeoSpatialColumnName))
+                foreach (var addressBson in AddressProvider.AddressRecordsAsBsonDocuments(GeoSpatialColumnName))
                 {
-                    jobs.Add(new InsertOneModel<MongoDB.Bson.BsonDocument>(ParcelBson));
+                    jobs.Add(new InsertOneModel<MongoDB.Bson.BsonDocument>(addressBson));
                     count++;
-                    // The test is "greater than", so each batch holds increment + 1 documents,
+                    // The test is "greater than", so each batch holds bulkInsertSize + 1 documents,
                     // e.g. 100001.
-                    if (count > increment)
+                    if (count > bulkInsertSize)
                     {
                         try
                         {
-                            this._collection.BulkWrite(jobs, bo);
+                            this._collection.BulkWrite(jobs, bulkWriteOptions);
                         }
                         catch (Exception ex)
                         {
@@ -62,7 +62,7 @@ namespace GeoAddressStore.Addresses
                 {
                     try
                     {
-                        this._collection.BulkWrite(jobs, bo);
+                        this._collection.BulkWrite(jobs, bulkWriteOptions);
                     }
                     catch (Exception ex)
                     {

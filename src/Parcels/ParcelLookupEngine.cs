@@ -156,8 +156,8 @@ namespace GeoAddressStore.Parcels
 
             try
             {
-                var MultiPolygonFilter = FullStreetZipSearchFilter(streetNumber, streetName, streetNameImportant, zip);
-                var resultCursor = _collection.Find(MultiPolygonFilter).Limit(maxRecords);
+                var streetZipFilter = FullStreetZipSearchFilter(streetNumber, streetName, streetNameImportant, zip);
+                var resultCursor = _collection.Find(streetZipFilter).Limit(maxRecords);
                 var results = resultCursor.ToEnumerable();
                 foreach (BsonDocument bsonDoc in results)
                 {

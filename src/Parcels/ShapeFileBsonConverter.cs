@@ -258,7 +258,7 @@ namespace GeoAddressStore.Parcels
         /// </summary>
         GeoMultiPolygon GetGeoMultiPolygonFromShapefileFeature(NetTopologySuite.IO.ShapeFile.Extended.Entities.IShapefileFeature shapefileFeature)
         {
-            List<GeoPolygon> geoMultiPolygon = new List<GeoPolygon>();
+            List<GeoPolygon> geoPolygons = new List<GeoPolygon>();
             if (shapefileFeature.Geometry.OgcGeometryType == NetTopologySuite.Geometries.OgcGeometryType.MultiPolygon)
             {
                 var GeoPolygonList = GetGeoPolygonListFromMultiPolygon(shapefileFeature.Geometry, 0);
@@ -268,24 +268,24 @@ namespace GeoAddressStore.Parcels
                     {
                         if (geoPolygon.IsValid)
                         {
-                            geoMultiPolygon.Add(geoPolygon);
+                            geoPolygons.Add(geoPolygon);
                         }
                     }
                 }
             }
             else if (shapefileFeature.Geometry.OgcGeometryType == NetTopologySuite.Geometries.OgcGeometryType.Polygon)
             {
-                NetTopologySuite.Geometries.Polygon multiPolygon = (NetTopologySuite.Geometries.Polygon)shapefileFeature.Geometry;
-                GeoPolygon geoPolygon = GetGeoPolygonFromPolygon(multiPolygon);
+                NetTopologySuite.Geometries.Polygon polygon = (NetTopologySuite.Geometries.Polygon)shapefileFeature.Geometry;
+                GeoPolygon geoPolygon = GetGeoPolygonFromPolygon(polygon);
                 if (geoPolygon != null)
                 {
                     if (geoPolygon.IsValid)
                     {
-                        geoMultiPolygon.Add(geoPolygon);
+                        geoPolygons.Add(geoPolygon);
                     }
                 }
             }
-            return new GeoMultiPolygon(geoMultiPolygon);
+            return new GeoMultiPolygon(geoPolygons);
         }
         /// <summary>
         /// Nested multipolygons are flattened. Deeper levels are read while depthCount is 0 or 1,
@@ -317,8 +317,8 @@ namespace GeoAddressStore.Parcels
                 else
                 if (geometry.OgcGeometryType == NetTopologySuite.Geometries.OgcGeometryType.Polygon)
                 {
-                    NetTopologySuite.Geometries.Polygon multiPolygon = (NetTopologySuite.Geometries.Polygon)geometry;
-                    GeoPolygon geoPolygon = GetGeoPolygonFromPolygon(multiPolygon);
+                    NetTopologySuite.Geometries.Polygon polygon = (NetTopologySuite.Geometries.Polygon)geometry;
+                    GeoPolygon geoPolygon = GetGeoPolygonFromPolygon(polygon);
                     if (geoPolygon != null)
                     {
                         if (geoPolygon.IsValid)
@@ -400,13 +400,13 @@ namespace GeoAddressStore.Parcels
                     IsDefaultAddress = true;
                     ReturnValue.StreetNumber = items["addr_numbe"].ToString();
                     // Street Name
-                    string sr_st = "";
+                    string street = "";
                     string st_01 = "";
                     string st_02 = "";
                     string st_03 = "";
                     if (items.ContainsKey("addr_stree"))
                     {
-                        sr_st = items["addr_stree"].ToString();
+                        street = items["addr_stree"].ToString();
                     }
                     if (items.ContainsKey("addr_st_01"))
                     {
@@ -422,7 +422,7 @@ namespace GeoAddressStore.Parcels
                     }
                     // Each join is trimmed so empty parts leave no double spaces. Example: "MAIN",
                     // "", "ST", "" gives "MAIN ST".
-                    string StreetTypeAndRoad = (((sr_st + " " + st_01).Trim() +
+                    string StreetTypeAndRoad = (((street + " " + st_01).Trim() +
                         " " + st_02).Trim() +
                         " " + st_03).Trim();
                     // A bare road prefix with no name or number is not a usable street.

@@ -74,7 +74,7 @@ namespace GeoAddressStore.Zipcodes
         }
         private int _importedCount = 0;
         private bool _isFromStream = false;
-        private List<ZipCityStateRecord> zipList = null;
+        private List<ZipCityStateRecord> _zipList = null;
         #endregion
 
         public ZipcodeCsvFileBsonConverter(string csvZipcodePath)
@@ -89,7 +89,7 @@ namespace GeoAddressStore.Zipcodes
         }
 
         /// <summary>
-        /// Lazy iterator: records are read once and cached in zipList, and ImportedCount is only
+        /// Lazy iterator: records are read once and cached in _zipList, and ImportedCount is only
         /// final after enumeration ends.
         /// </summary>
         public IEnumerable<BsonDocument> ZipcodesAsBsonDocuments()
@@ -99,12 +99,12 @@ namespace GeoAddressStore.Zipcodes
             if (_isFromStream)
             {
                 ZipPathSimple = _csvZipcodePath;
-                if (zipList == null) zipList = ZipcodesFromStream();
+                if (_zipList == null) _zipList = ZipcodesFromStream();
             }
             else
             {
                 ZipPathSimple = System.IO.Path.GetFileName(_csvZipcodePath);
-                if (zipList == null) zipList = System.IO.File.ReadAllLines(_csvZipcodePath)
+                if (_zipList == null) _zipList = System.IO.File.ReadAllLines(_csvZipcodePath)
                                                       .Skip(1)//skip header.
                                                       .Select(v => ZipCityStateRecord.FromCsv(v))
                                                       .Where(x => x.IsValid)
@@ -115,12 +115,12 @@ namespace GeoAddressStore.Zipcodes
             //update status every 10 secs, or on 10% increments
             DateTime dtLastUpdate = System.DateTime.Now;
 
-            int totalItemCount = zipList.Count();
+            int totalItemCount = _zipList.Count();
             // With fewer than 10 records this is 0, so progress fires after every record.
             var tenPercentCount = totalItemCount / 10;
             int itemCount = 0;
             int tmpCount = 0;
-            foreach (var zipCode in zipList)
+            foreach (var zipCode in _zipList)
             {
                 BsonDocument zipItem = null;
 

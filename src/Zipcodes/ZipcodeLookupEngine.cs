@@ -73,8 +73,8 @@ namespace GeoAddressStore.Zipcodes
         {
             var returnValues = new ZipCityStateRecord();
             returnValues.Zip = zipCode;
-            var bson1 = new BsonDocument("Zip", new BsonDocument("$eq", zipCode));
-            var foundBson = _collection.Find(bson1).FirstOrDefault();
+            var zipFilter = new BsonDocument("Zip", new BsonDocument("$eq", zipCode));
+            var foundBson = _collection.Find(zipFilter).FirstOrDefault();
             if (foundBson != null)
             {
                 returnValues = getZipCityStateFromBsonDocument(foundBson);
