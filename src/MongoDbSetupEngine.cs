@@ -334,8 +334,8 @@ namespace GeoAddressStore
             {
                 //https://mongodb.github.io/mongo-csharp-driver/2.1/reference/driver/connecting/#standard-connection-with-connection-pooling
                 MongoClientSettings settings = new MongoClientSettings();
-                settings.ConnectTimeout = TimeSpan.FromMilliseconds(2000);
-                settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(2000);
+                settings.ConnectTimeout = TimeSpan.FromMilliseconds(GeoSpatialAddresses._connectTimeoutMilliseconds);
+                settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(GeoSpatialAddresses._ServerSelectionTimeoutMilliseconds);
                 settings.Server = new MongoServerAddress(mongoDbHost, mongoDbPort);
                 var client = new MongoClient(settings);
                 client.GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("ping", 1));
@@ -386,8 +386,8 @@ namespace GeoAddressStore
             {
                 //https://mongodb.github.io/mongo-csharp-driver/2.1/reference/driver/connecting/#standard-connection-with-connection-pooling
                 MongoClientSettings settings = new MongoClientSettings();
-                settings.ConnectTimeout = TimeSpan.FromMilliseconds(2000);
-                settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(2000);
+                settings.ConnectTimeout = TimeSpan.FromMilliseconds(GeoSpatialAddresses._connectTimeoutMilliseconds);
+                settings.ServerSelectionTimeout = TimeSpan.FromMilliseconds(GeoSpatialAddresses._ServerSelectionTimeoutMilliseconds);
                 settings.Server = new MongoServerAddress(mongoDbHost, mongoDbPort);
                 var client = new MongoClient(settings);
                 client.GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("ping", 1));
